@@ -47,7 +47,7 @@ public sealed class NavController
     public double Remaining { get; private set; }
 
     /// <summary>The router's time for what remains, in seconds.</summary>
-    public double RemainingSeconds => Route == null || along.Length == 0 || along[^1] == 0 ? 0 : Route.Seconds * Remaining / along[^1];
+    public double RemainingSeconds => along.Length == 0 || along[^1] == 0 ? 0 : Route!.Seconds * Remaining / along[^1];
 
     /// <summary>The bearing from the fix back to the nearest point of the line, while the fix is off the route.</summary>
     public double? ReturnBearing { get; private set; }
@@ -182,8 +182,8 @@ public sealed class NavController
             var at = 0d;
             if (Fix is { } fix)
             {
-                var best = double.MaxValue;
                 NavPoint nearest = route.Points[0];
+                var best = NavGeo.Distance(fix.Lat, fix.Lon, nearest.Lat, nearest.Lon);
                 for (var i = 0; i + 1 < along.Length; i++)
                 {
                     var (t, p) = NavGeo.Project(route.Points[i], route.Points[i + 1], fix.Lat, fix.Lon);
@@ -194,7 +194,7 @@ public sealed class NavController
                     at = along[i] + t * (along[i + 1] - along[i]);
                 }
 
-                if (NavGeo.Distance(fix.Lat, fix.Lon, nearest.Lat, nearest.Lon) > OffRouteMeters)
+                if (best > OffRouteMeters)
                     ReturnBearing = NavGeo.Bearing(fix.Lat, fix.Lon, nearest.Lat, nearest.Lon);
             }
 
