@@ -1011,7 +1011,7 @@ public class SNavView : System.Windows.Controls.ContentControl, System.IDisposab
         if (key == drawnLanes) return;
         drawnLanes = key;
         laneStrip.Children.Clear();
-        laneStrip.Visibility = lanes == null ? Visibility.Collapsed : Visibility.Visible;
+        laneStrip.Visibility = lanes is { Count: > 0 } ? Visibility.Visible : Visibility.Collapsed;
         if (lanes == null) return;
         foreach (var lane in lanes)
         {
