@@ -1026,7 +1026,15 @@ public class SNavView : System.Windows.Controls.ContentControl, System.IDisposab
                 RenderTransform = new RotateTransform(uturn ? 0 : lane.ArrowAngle),
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center
             };
-            laneStrip.Children.Add(new Border(){Width = 34,Height = 34,Margin = new(0,0,4,0),BorderBrush = lane.Highlighted ? Brushes.White : DimLane,BorderThickness = new(0,0,0,3),Child = glyph});
+            laneStrip.Children.Add(new Border
+            {
+                Width = 34,
+                Height = 34,
+                Margin = new(0, 0, 4, 0),
+                BorderBrush = lane.Highlighted ? Brushes.White : DimLane,
+                BorderThickness = new(0, 0, 0, 3),
+                Child = glyph
+            });
         }
     }
 
