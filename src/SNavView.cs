@@ -17,7 +17,7 @@ namespace Dratarel.SNav.Wpf;
 /// is collapsed.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows10.0.19041.0")]
-public class SNavView : System.Windows.Controls.ContentControl, System.IDisposable
+public class SNavView : ContentControl, IDisposable
 {
     /// <summary>
     /// The brushes are frozen and static, so every instance shares them and no copy is made per
@@ -380,7 +380,7 @@ public class SNavView : System.Windows.Controls.ContentControl, System.IDisposab
         DockPanel.SetDock(ended, Dock.Bottom);
         DockPanel.SetDock(sheet, Dock.Bottom);
         // Map is the last child, so it takes whatever height the docked parts leave.
-        var map = new DockPanel
+        Content = new DockPanel
         {
             LastChildFill = true,
             Children =
@@ -396,7 +396,6 @@ public class SNavView : System.Windows.Controls.ContentControl, System.IDisposab
                 Map
             }
         };
-        Content = map;
         // Resizing the control resizes a visible sheet.
         SizeChanged += (_, _) => SizeSheet();
         // Guidance, Continuous and RunControls may raise their events off the UI thread, so every
@@ -581,7 +580,7 @@ public class SNavView : System.Windows.Controls.ContentControl, System.IDisposab
         get
         {
             var taken = 0d;
-            foreach (FrameworkElement el in new FrameworkElement[] { banner, approach, prompt, offer, alternatives, card, ended })
+            foreach (var el in new FrameworkElement[] { banner, approach, prompt, offer, alternatives, card, ended })
                 if (el.Visibility == Visibility.Visible) taken += el.ActualHeight;
             return Math.Max(0, ActualHeight - taken);
         }
@@ -649,7 +648,7 @@ public class SNavView : System.Windows.Controls.ContentControl, System.IDisposab
     /// </summary>
     static bool IsInside(DependencyObject d, DependencyObject parent)
     {
-        for (var o = d; o != null; o = System.Windows.Media.VisualTreeHelper.GetParent(o))
+        for (var o = d; o != null; o = VisualTreeHelper.GetParent(o))
             if (ReferenceEquals(o, parent)) return true;
         return false;
     }
@@ -748,7 +747,7 @@ public class SNavView : System.Windows.Controls.ContentControl, System.IDisposab
                         // some other panel.
                         if (element is FrameworkElement f && f.Parent is Panel p)
                             p.Children.Remove(element);
-                        sheetBody.Children.Add(element!);
+                        sheetBody.Children.Add(element);
                     }
                 }
             }
@@ -848,9 +847,8 @@ public class SNavView : System.Windows.Controls.ContentControl, System.IDisposab
     {
         var g = Guidance;
         var t = g.Texts;
-        var text = g.Banner;
         banner.Visibility = g.ShowBanner ? Visibility.Visible : Visibility.Collapsed;
-        bannerText.Text = text;
+        bannerText.Text = g.Banner;
         // the offline tag: shown only while there is an offline text
         bannerOfflineText.Text = g.OfflineText ?? "";
         bannerOffline.Visibility = g.OfflineText == null ? Visibility.Collapsed : Visibility.Visible;
@@ -1083,7 +1081,7 @@ public class SNavView : System.Windows.Controls.ContentControl, System.IDisposab
         positions.Stop();
         // The clock is built on motion, so it goes first.
         clock?.Dispose();
-        motion?.Dispose();
+        motion.Dispose();
         // The corridor and the binding are built on the map, so they go before Map.
         StopCorridor();
         Binding.Dispose();
